@@ -1,0 +1,9 @@
+namespace Velvodex.Core.HealthMonitor.Probes.Model
+{
+    public class ServiceConfigurationLoadedConfirmation
+    {
+        public string ServiceName { get; set; }
+
+        public bool WithoutErrors { get; set; }
+    }
+}

@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using FluentResults;
+using Velvodex.Core.HealthMonitor.Contracts.DataModel.Metrics;
+using Velvodex.Core.HealthMonitor.Contracts.DataModel.Probes;
+using Velvodex.Core.HealthMonitor.Contracts.Interfaces;
+using Velvodex.Core.HealthMonitor.Probes.ResponseEvaluationStrategies;
+
+namespace Velvodex.Core.HealthMonitor.Probes
+{
+    public class ResponseTimeProbe : IProbe
+    {
+        private readonly List<MetricDefinition> metricDefinitions = new List<MetricDefinition>();
+        private NetworkProber networkProber;
+
+        /// <inheritdoc />
+        public void Dispose()
+        {
+            networkProber.Dispose();
+        }
+
+        /// <inheritdoc />
+        public Result Initialise(ProbeDefinition definition)
+        {
+            var sipResponseEvaluationStrategies = new List<ResponseEvaluationStrategy>
+            {
+                new ResponseTimeEvaluationStrategy(definition.Name)
+            };
+
+            metricDefinitions.AddRange(sipResponseEvaluationStrategies.SelectMany(strategy => strategy.MetricDefinitions));
+
+            networkProber = new NetworkProber();
+            networkProber.NewMetric += (sender, metric) =>
+            {
+                NewMetric?.Invoke(sender, metric);
+            };
+
+            return networkProber.Initialise(definition, sipResponseEvaluationStrategies);
+        }
+
+        /// <inheritdoc />
+        public Result Start()
+        {
+            return networkProber.Start();
+        }
+
+        /// <inheritdoc />
+        public Result Stop()
+        {
+            return networkProber.Stop();
+        }
+
+        /// <inheritdoc />
+        public ProbeDefinition Definition => networkProber.Definition;
+
+        /// <inheritdoc />
+        public IReadOnlyCollection<MetricDefinition> MetricDefinitions => metricDefinitions;
+  
+        /// <inheritdoc />
+        public event EventHandler<Metric> NewMetric;
+    }
+}
