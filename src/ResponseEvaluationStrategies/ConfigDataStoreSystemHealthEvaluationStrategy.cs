@@ -73,7 +73,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.ResponseEvaluationStrategies
             }
             catch (Exception e) when (e is ArgumentException || e is JsonException)
             {
-                return Results.Fail<ConfigDataStoreSystemHealth>(new Error().CausedBy(e)).LogWarning(logger);
+                return Results.Fail<ConfigDataStoreSystemHealth>(new Error("").CausedBy(e)).LogWarning(logger);
             }
         }
 

@@ -38,7 +38,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
 
             if (destinationPort <= 0 || destinationPort > 65535)
             {
-                return Results.Fail(new Error().CausedBy(new ArgumentException("destinationPort out of range")));
+                return Results.Fail(new Error("").CausedBy(new ArgumentException("destinationPort out of range")));
             }
 
             responseTimeoutMilliseconds = configuration.ResponseTimeoutMilliseconds;

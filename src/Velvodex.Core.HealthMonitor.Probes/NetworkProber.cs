@@ -220,7 +220,7 @@ namespace Velvodex.Core.HealthMonitor.Probes
                     break;
                 }
                 default:
-                    return Results.Fail<INetworkProbeClient>(new Error().CausedBy(new ArgumentOutOfRangeException()));
+                    return Results.Fail<INetworkProbeClient>(new Error("").CausedBy(new ArgumentOutOfRangeException()));
             }
 
             return Results.Ok(newClient);

@@ -97,7 +97,7 @@ namespace Velvodex.Core.HealthMonitor.Probes
 
             probeTask.Start(result =>
             {
-                foreach (var metric in CheckSuccessAndCreateMetrics(result))
+                foreach (var metric in CheckSuccessAndCreateMetrics(result.Map(data => data.ResponseTimeMilliseconds)))
                 {
                     try
                     {
@@ -261,7 +261,7 @@ namespace Velvodex.Core.HealthMonitor.Probes
                     break;
 
                 default:
-                    return Results.Fail<INetworkProbeClient>(new Error().CausedBy(new ArgumentOutOfRangeException()));
+                    return Results.Fail<INetworkProbeClient>(new Error("").CausedBy(new ArgumentOutOfRangeException()));
             }
 
             return Results.Ok(networkProbeClient);
