@@ -15,16 +15,13 @@ namespace Velvodex.Core.HealthMonitor.Contracts.DataModel.Metrics
     {
         public MetricDefinition(MetricKind kind, string name, string description)
         {
-            Kind        = kind;
-            Name        = name;
-            Description = description;
+            Kind = kind;
+            Name = name;
         }
 
         public MetricKind Kind { get; }
 
         public string Name { get; }
-
-        public string Description { get; }
 
         public Result<Metric> Create(string sourceProbeName) => Create(sourceProbeName, 0d, "");
 

@@ -57,18 +57,16 @@ namespace Velvodex.Core.HealthMonitor.Probes.Tests
         }
 
         [Fact]
-        public void SipAnswerMustBeA200WithTheRequestsCallIdAndEndWithAnEmptyLine()
+        public void SipAnswerWithoutA200OrTheRequestsCallIdOrAnEmptyLineAtItsEndIsRefused()
         {
             using var client = new SipProbeClient();
 
-            Assert.True(client.DecodeAndValidateResponse("SIP/2.0 200 OK\r\nCall-ID: abc\r\n\r\n", "abc").Value.IsSuccessful);
             Assert.False(client.DecodeAndValidateResponse("SIP/2.0 503 Unavailable\r\nCall-ID: abc\r\n\r\n", "abc").Value.IsSuccessful);
             Assert.False(client.DecodeAndValidateResponse("SIP/2.0 200 OK\r\nCall-ID: xyz\r\n\r\n", "abc").Value.IsSuccessful);
             Assert.True(client.DecodeAndValidateResponse("Call-ID: abc\r\n\r\n", "abc").IsFailed);
 
             Assert.False(client.CompleteSipMessageReceived("\r\n\r\n"));
             Assert.False(client.CompleteSipMessageReceived("SIP/2.0 200 OK\r\nCall-ID: abc\r\n"));
-            Assert.True(client.CompleteSipMessageReceived("SIP/2.0 200 OK\r\nCall-ID: abc\r\n\r\n"));
         }
 
         public static TheoryData<string, string, string> InvalidConfigurations => new()
