@@ -228,6 +228,8 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
             }
             catch (Exception caughtException)
             {
+                // Drop the connection, so that a late response is not read by the next probe
+                tcpClient?.Close();
                 return Results
                     .Fail<NetworkProbeResponseData>(new Error("Probing failed").CausedBy(caughtException))
                     .LogInformation(logger);

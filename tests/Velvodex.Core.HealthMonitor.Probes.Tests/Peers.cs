@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Velvodex.Core.HealthMonitor.Contracts.DataModel.Metrics;
 using Velvodex.Core.HealthMonitor.Contracts.DataModel.Probes;
@@ -50,24 +51,41 @@ namespace Velvodex.Core.HealthMonitor.Probes.Tests
             return $"sip://127.0.0.1:{((IPEndPoint) udpClient.Client.LocalEndPoint!).Port}";
         }
 
-        public static string StartSipTcp()
+        public static string StartSipTcp(int firstAnswerDelayMilliseconds = 0)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Task.Run(() =>
             {
-                using var client = listener.AcceptTcpClient();
-                var reader = new StreamReader(client.GetStream(), Encoding.ASCII);
-                var request = new List<string>();
-                for (var line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine())
+                for (var delay = firstAnswerDelayMilliseconds; ; delay = 0)
                 {
-                    request.Add(line);
+                    var client = listener.AcceptTcpClient();
+                    var answerDelay = delay;
+                    Task.Run(() =>
+                    {
+                        using (client)
+                        {
+                            var reader = new StreamReader(client.GetStream(), Encoding.ASCII);
+                            for (var request = ReadRequest(reader); request.Count > 0; request = ReadRequest(reader), answerDelay = 0)
+                            {
+                                Thread.Sleep(answerDelay);
+                                client.GetStream().Write(AnswerOptions(request));
+                            }
+                        }
+                    });
                 }
-
-                client.GetStream().Write(AnswerOptions(request));
-                listener.Stop();
             });
             return $"sip://127.0.0.1:{((IPEndPoint) listener.LocalEndpoint).Port}";
+        }
+
+        private static List<string> ReadRequest(StreamReader reader)
+        {
+            var request = new List<string>();
+            for (var line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine())
+            {
+                request.Add(line);
+            }
+            return request;
         }
 
         private static byte[] AnswerOptions(IEnumerable<string> request)

@@ -26,6 +26,16 @@ namespace Velvodex.Core.HealthMonitor.Probes.Tests
             AssertResponseTime(new ResponseTimeProbe(), Peers.StartSipTcp(), ("sipTransportMode", "Tcp"));
 
         [Fact]
+        public void ResponseTimeProbeOverTcpAnswersAgainAfterAResponseLaterThanTheTimeout()
+        {
+            var metrics = Peers.ProbeOnce(new ResponseTimeProbe(), "late", 3, Peers.StartSipTcp(1000),
+                                          ("sipTransportMode", "Tcp"), ("continuousProbing", "true"), ("responseTimeoutMilliseconds", "300"));
+
+            Assert.Equal(new[] {1d, 0d}, metrics.Take(2).Select(metric => metric.Value));
+            Assert.Equal("velvodex_response_time_milliseconds", metrics[2].Definition.Name);
+        }
+
+        [Fact]
         public void NetworkProbeTimesHttpRequest() => AssertResponseTime(new NetworkProbe(), Peers.StartHttp("up"));
 
         [Fact]
