@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Velvodex.Core.HealthMonitor.Probes.Tests
 {
-    /// <summary>Peers on 127.0.0.1 that answer one probing each, and the host's part of a single probing.</summary>
+    /// <summary>Peers on 127.0.0.1 that answer probings (the UDP one a single probing), and the host's part of a single probing.</summary>
     internal static class Peers
     {
         public static string StartHttp(string body)
@@ -55,20 +55,20 @@ namespace Velvodex.Core.HealthMonitor.Probes.Tests
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
+            var delay = firstAnswerDelayMilliseconds;
             Task.Run(() =>
             {
-                for (var delay = firstAnswerDelayMilliseconds; ; delay = 0)
+                while (true)
                 {
                     var client = listener.AcceptTcpClient();
-                    var answerDelay = delay;
                     Task.Run(() =>
                     {
                         using (client)
                         {
                             var reader = new StreamReader(client.GetStream(), Encoding.ASCII);
-                            for (var request = ReadRequest(reader); request.Count > 0; request = ReadRequest(reader), answerDelay = 0)
+                            for (var request = ReadRequest(reader); request.Count > 0; request = ReadRequest(reader))
                             {
-                                Thread.Sleep(answerDelay);
+                                Thread.Sleep(Interlocked.Exchange(ref delay, 0));
                                 client.GetStream().Write(AnswerOptions(request));
                             }
                         }
