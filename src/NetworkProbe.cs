@@ -76,7 +76,7 @@ namespace Velvodex.Core.HealthMonitor.Probes
             probeTask = new NetworkProbeTask(probeConfigurationResult.Value.ProbingIntervalSeconds,
                 probeConfigurationResult.Value.Continuous, networkProbeClient);
 
-            return Results.Ok();
+            return Result.Ok();
         }
 
         /// <summary>
@@ -92,7 +92,7 @@ namespace Velvodex.Core.HealthMonitor.Probes
         {
             if(probeTask == null)
             {
-                return Results.Fail("Probe not initialised").Log(logger);
+                return Result.Fail("Probe not initialised").Log(logger);
             }
 
             probeTask.Start(result =>
@@ -105,14 +105,14 @@ namespace Velvodex.Core.HealthMonitor.Probes
                     }
                     catch (Exception e)
                     {
-                        Results.Merge(result, Results.Fail(new Error("OnNewMetric callback failed.").CausedBy(e)))
+                        Result.Merge(result, Result.Fail(new Error("OnNewMetric callback failed.").CausedBy(e)))
                             .LogWarning(logger);
                     }
                 }
             });
 
 
-            return Results.Ok();
+            return Result.Ok();
         }
 
         /// <summary>
@@ -123,12 +123,12 @@ namespace Velvodex.Core.HealthMonitor.Probes
         {
             if (probeTask == null)
             {
-                return Results.Fail("Probe not initialised").Log(logger);
+                return Result.Fail("Probe not initialised").Log(logger);
             }
 
             probeTask.Cancel();
 
-            return Results.Ok();
+            return Result.Ok();
         }
 
 
@@ -210,7 +210,7 @@ namespace Velvodex.Core.HealthMonitor.Probes
 
             if (destinationUriResult.Value.Port == -1)
             {
-                return Results.Fail<NetworkProbeConfiguration>("missing port in 'destination' url").Log(logger);
+                return Result.Fail<NetworkProbeConfiguration>("missing port in 'destination' url").Log(logger);
             }
 
             var probingIntervalResult = configuration.GetIntegerValue("probingIntervalSeconds", DefaultProbingIntervalSeconds);
@@ -241,7 +241,7 @@ namespace Velvodex.Core.HealthMonitor.Probes
             var sipTransportResult = configuration.GetEnumValue<SipTransportMode>("sipTransportMode", SipTransportMode.Udp);
             networkProbeConfiguration.SipTransport = sipTransportResult.Value;
 
-            return Results.Ok(networkProbeConfiguration);
+            return Result.Ok(networkProbeConfiguration);
         }
 
         internal Result<INetworkProbeClient> CreateNetworkProbeClient(Uri destinationUri)
@@ -261,10 +261,10 @@ namespace Velvodex.Core.HealthMonitor.Probes
                     break;
 
                 default:
-                    return Results.Fail<INetworkProbeClient>(new Error("").CausedBy(new ArgumentOutOfRangeException()));
+                    return Result.Fail<INetworkProbeClient>(new Error("").CausedBy(new ArgumentOutOfRangeException()));
             }
 
-            return Results.Ok(networkProbeClient);
+            return Result.Ok(networkProbeClient);
         }
     }
 }

@@ -92,7 +92,7 @@ namespace Velvodex.Core.HealthMonitor.Probes
                 networkProbeClient
             );
 
-            return Results.Ok();
+            return Result.Ok();
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ namespace Velvodex.Core.HealthMonitor.Probes
         {
             if (probeTask == null)
             {
-                return Results.Fail("Probe not initialised").Log(logger);
+                return Result.Fail("Probe not initialised").Log(logger);
             }
             probeTask.Start(result =>
             {
@@ -123,12 +123,12 @@ namespace Velvodex.Core.HealthMonitor.Probes
                         }
                         catch (Exception e)
                         {
-                            Results.Merge(result, Results.Fail(new Error("OnNewMetric callback failed.").CausedBy(e))).LogWarning(logger);
+                            Result.Merge(result, Result.Fail(new Error("OnNewMetric callback failed.").CausedBy(e))).LogWarning(logger);
                         }
                     }
                 }
             });
-            return Results.Ok();
+            return Result.Ok();
         }
 
         /// <summary>
@@ -139,11 +139,11 @@ namespace Velvodex.Core.HealthMonitor.Probes
         {
             if (probeTask == null)
             {
-                return Results.Fail("Probe not initialised").Log(logger);
+                return Result.Fail("Probe not initialised").Log(logger);
             }
             probeTask.Cancel();
 
-            return Results.Ok();
+            return Result.Ok();
         }
 
         /// <summary>
@@ -171,7 +171,7 @@ namespace Velvodex.Core.HealthMonitor.Probes
 
             if (parseResult.Value.Port == -1)
             {
-                return Results.Fail<NetworkProbeConfiguration>("missing port in 'destination' url").Log(logger);
+                return Result.Fail<NetworkProbeConfiguration>("missing port in 'destination' url").Log(logger);
             }
 
             var intParseResult = configuration.GetIntegerValue("probingIntervalSeconds", DefaultProbingIntervalSeconds);
@@ -199,7 +199,7 @@ namespace Velvodex.Core.HealthMonitor.Probes
             var sipProbingTransport = configuration.GetEnumValue("sipTransportMode", SipTransportMode.Udp);
             networkProbeConfiguration.SipTransport = sipProbingTransport.Value;
 
-            return Results.Ok(networkProbeConfiguration);
+            return Result.Ok(networkProbeConfiguration);
         }
 
         private static Result<INetworkProbeClient> CreateNetworkProbeClient(Uri destinationUri)
@@ -220,10 +220,10 @@ namespace Velvodex.Core.HealthMonitor.Probes
                     break;
                 }
                 default:
-                    return Results.Fail<INetworkProbeClient>(new Error("").CausedBy(new ArgumentOutOfRangeException()));
+                    return Result.Fail<INetworkProbeClient>(new Error("").CausedBy(new ArgumentOutOfRangeException()));
             }
 
-            return Results.Ok(newClient);
+            return Result.Ok(newClient);
         }
     }
 }

@@ -29,7 +29,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.HTTP
             destinationUrl              = configuration.DestinationUrl;
             skipTlsCheck                = configuration.SkipTlsCheck;
             logger.Information("Probe {Destination}", destinationUrl);
-            return Results.Ok();
+            return Result.Ok();
         }
 
         public Result<NetworkProbeResponseData> Probe()
@@ -44,23 +44,23 @@ namespace Velvodex.Core.HealthMonitor.Probes.HTTP
 
                 if (!requestTask.Wait(responseTimeoutMilliseconds))
                 {
-                    return Results.Fail<NetworkProbeResponseData>("probe timeout");
+                    return Result.Fail<NetworkProbeResponseData>("probe timeout");
                 }
 
                 var contentTask = requestTask.Result.Content.ReadAsStringAsync();
 
                 if (!requestTask.Wait(responseTimeoutMilliseconds))
                 {
-                    return Results.Fail<NetworkProbeResponseData>("probe timeout");
+                    return Result.Fail<NetworkProbeResponseData>("probe timeout");
                 }
 
                 return requestTask.Result.IsSuccessStatusCode
-                    ? Results.Ok(new NetworkProbeResponseData {IsSuccessful = true, ResponseBody = contentTask.Result})
-                    : Results.Fail<NetworkProbeResponseData>($"Probe failed with status {requestTask.Result.StatusCode}");
+                    ? Result.Ok(new NetworkProbeResponseData {IsSuccessful = true, ResponseBody = contentTask.Result})
+                    : Result.Fail<NetworkProbeResponseData>($"Probe failed with status {requestTask.Result.StatusCode}");
             }
             catch (Exception e)
             {
-                return Results.Fail<NetworkProbeResponseData>(new Error("Probing failed").CausedBy(e))
+                return Result.Fail<NetworkProbeResponseData>(new Error("Probing failed").CausedBy(e))
                               .LogInformation(logger);
             }
         }

@@ -69,11 +69,11 @@ namespace Velvodex.Core.HealthMonitor.Probes.ResponseEvaluationStrategies
         {
             try
             {
-                return Results.Ok(JsonSerializer.Deserialize<ConfigDataStoreSystemHealth>(responseString));
+                return Result.Ok(JsonSerializer.Deserialize<ConfigDataStoreSystemHealth>(responseString));
             }
             catch (Exception e) when (e is ArgumentException || e is JsonException)
             {
-                return Results.Fail<ConfigDataStoreSystemHealth>(new Error("").CausedBy(e)).LogWarning(logger);
+                return Result.Fail<ConfigDataStoreSystemHealth>(new Error("").CausedBy(e)).LogWarning(logger);
             }
         }
 
@@ -92,7 +92,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.ResponseEvaluationStrategies
             CreateConfigDataStoreInitialisedMetrics(metrics, metricDefinitionCdsClientInitialised,
                                                     configDataStoreSystemHealth.ServiceConfigurationLoadedConfirmations);
             
-            return Results.Ok<IEnumerable<Metric>>(metrics);
+            return Result.Ok<IEnumerable<Metric>>(metrics);
         }
 
         private void CreateAndAddMetric(ICollection<Metric> metrics, MetricDefinition metricDefinition, bool metricValue)

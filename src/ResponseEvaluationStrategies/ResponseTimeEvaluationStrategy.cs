@@ -40,7 +40,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.ResponseEvaluationStrategies
                 CreateAndAddMetric(metrics, responseTimeMetricDefinition, SourceProbeName, probeResult.Value.ResponseTimeMilliseconds);
             }
 
-            return Results.Ok(metrics.AsEnumerable());
+            return Result.Ok(metrics.AsEnumerable());
         }
 
         private void CreateAndAddMetric(ICollection<Metric> metricList, MetricDefinition metricDefinition, string sourceProbeName, double metricValue)

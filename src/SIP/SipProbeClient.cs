@@ -38,7 +38,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
 
             if (destinationPort <= 0 || destinationPort > 65535)
             {
-                return Results.Fail(new Error("").CausedBy(new ArgumentException("destinationPort out of range")));
+                return Result.Fail(new Error("").CausedBy(new ArgumentException("destinationPort out of range")));
             }
 
             responseTimeoutMilliseconds = configuration.ResponseTimeoutMilliseconds;
@@ -72,21 +72,21 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
             remoteEndpoint = new IPEndPoint(ip, destinationPort);
             CreateClientIfNotPresent();
 
-            return Results.Ok();
+            return Result.Ok();
         }
 
         public FluentResults.Result<NetworkProbeResponseData> Probe()
         {
             logger.Debug("Probe() started");
-            probeResult = Results.Fail<NetworkProbeResponseData>("Probe failed");
+            probeResult = Result.Fail<NetworkProbeResponseData>("Probe failed");
 
             // Send OPTIONS request and await response
             var result = sipTransportMode switch
             {
                 SipTransportMode.Udp => ProbeUdp(),
                 SipTransportMode.Tcp => ProbeTcp(),
-                SipTransportMode.Tls => Results.Fail<NetworkProbeResponseData>("Probing in TLS transport mode is not yet supported"),
-                _ => Results.Fail<NetworkProbeResponseData>("Unknown transport mode")
+                SipTransportMode.Tls => Result.Fail<NetworkProbeResponseData>("Probing in TLS transport mode is not yet supported"),
+                _ => Result.Fail<NetworkProbeResponseData>("Unknown transport mode")
             };
             return result;
         }
@@ -108,7 +108,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
                 return containsSipCallId.ToResult<NetworkProbeResponseData>();
             }
 
-            return Results.Ok(new NetworkProbeResponseData
+            return Result.Ok(new NetworkProbeResponseData
             {
                 ResponseBody = responseMessage,
                 IsSuccessful = contains200Ok.Value && containsSipCallId.Value
@@ -124,7 +124,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
             }
             catch (InvalidOperationException e)
             {
-                return Results.Fail<bool>(new Error("SIP response does not comply to message format").CausedBy(e)).LogWarning(logger);
+                return Result.Fail<bool>(new Error("SIP response does not comply to message format").CausedBy(e)).LogWarning(logger);
             }
 
             var components = statusLine.Split(" ");
@@ -132,7 +132,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
             var hasOkStatusCode = components.Any(x => x.Equals("200"));
             var valueIs200Ok = statusLineComponentsComplete && hasOkStatusCode;
 
-            return Results.Ok(valueIs200Ok).WithSuccess(new Success("Successfully decoded message").WithMetadata("Is200OK", valueIs200Ok)).LogVerbose(logger);
+            return Result.Ok(valueIs200Ok).WithSuccess(new Success("Successfully decoded message").WithMetadata("Is200OK", valueIs200Ok)).LogVerbose(logger);
         }
 
         private FluentResults.Result<bool> ContainsSipCallId(IEnumerable<string> responseLines, string sipCallId)
@@ -145,11 +145,11 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
             catch (InvalidOperationException e)
             {
                 return
-                    Results.Fail<bool>(new Error("SIP response does not contain exactly one Call ID header").CausedBy(e)).LogWarning(logger);
+                    Result.Fail<bool>(new Error("SIP response does not contain exactly one Call ID header").CausedBy(e)).LogWarning(logger);
             }
             var hasMatchingCallId = callIdLine.Contains(sipCallId);
 
-            return Results.Ok(hasMatchingCallId).WithSuccess(new Success("Message has Call ID header").WithMetadata("MatchingCallId", hasMatchingCallId)).LogVerbose(logger);
+            return Result.Ok(hasMatchingCallId).WithSuccess(new Success("Message has Call ID header").WithMetadata("MatchingCallId", hasMatchingCallId)).LogVerbose(logger);
         }
 
         internal bool CompleteSipMessageReceived(string receivedString)
@@ -183,7 +183,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
 
                 if (!asyncResult.IsCompleted && !receiveDone.WaitOne(responseTimeoutMilliseconds))
                 {
-                    probeResult = Results.Fail<NetworkProbeResponseData>("probe timeout");
+                    probeResult = Result.Fail<NetworkProbeResponseData>("probe timeout");
                     CloseAndDisposeClient();
                 }
 
@@ -191,7 +191,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
             }
             catch (Exception caughtException)
             {
-                return Results
+                return Result
                     .Fail<NetworkProbeResponseData>(new Error("Probing failed").CausedBy(caughtException))
                     .LogInformation(logger);
             }
@@ -230,7 +230,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
             {
                 // Drop the connection, so that a late response is not read by the next probe
                 tcpClient?.Close();
-                return Results
+                return Result
                     .Fail<NetworkProbeResponseData>(new Error("Probing failed").CausedBy(caughtException))
                     .LogInformation(logger);
             }
@@ -241,7 +241,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
         {
             if (resultDecodeResponse.IsFailed || !resultDecodeResponse.Value.IsSuccessful)
             {
-                probeResult = Results.Fail<NetworkProbeResponseData>("Received incorrect response");
+                probeResult = Result.Fail<NetworkProbeResponseData>("Received incorrect response");
                 return;
             }
 
@@ -338,7 +338,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
             if (tcpClient.Connected)
             {
                 logger.Debug("TCP connection is still alive");
-                return Results.Ok();
+                return Result.Ok();
             }
 
             logger.Debug("TCP connection not established, trying to (re)connect to TCP endpoint {endpoint}",
@@ -356,11 +356,11 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
             }
             catch (SocketException socketException)
             {
-                return Results.Fail(new Error("Not able to connect TCP client to remote host").CausedBy(socketException));
+                return Result.Fail(new Error("Not able to connect TCP client to remote host").CausedBy(socketException));
             }
             
             logger.Debug("TCP connection (re)established");
-            return Results.Ok();
+            return Result.Ok();
         }
 
 
@@ -387,14 +387,14 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
 
                 if (resultDecodeResponse.IsFailed || !resultDecodeResponse.Value.IsSuccessful)
                 {
-                    return Results.Fail<NetworkProbeResponseData>("Received incorrect response");
+                    return Result.Fail<NetworkProbeResponseData>("Received incorrect response");
                 }
 
                 return resultDecodeResponse;
             }
             catch(Exception e)
             {
-                return Results.Fail<NetworkProbeResponseData>(new Error("ReceiveData failed").CausedBy(e));
+                return Result.Fail<NetworkProbeResponseData>(new Error("ReceiveData failed").CausedBy(e));
             }
         }
 

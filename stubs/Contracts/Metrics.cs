@@ -29,17 +29,17 @@ namespace Velvodex.Core.HealthMonitor.Contracts.DataModel.Metrics
         {
             return Kind switch
             {
-                MetricKind.Gauge  => Results.Ok<Metric>(new Gauge(this, sourceProbeName, label, value)),
-                MetricKind.Double => Results.Ok(new Metric(this, sourceProbeName, label, value)),
-                _                 => Results.Fail<Metric>($"{this} takes no number")
+                MetricKind.Gauge  => Result.Ok<Metric>(new Gauge(this, sourceProbeName, label, value)),
+                MetricKind.Double => Result.Ok(new Metric(this, sourceProbeName, label, value)),
+                _                 => Result.Fail<Metric>($"{this} takes no number")
             };
         }
 
         public Result<Metric> Create(string sourceProbeName, bool value, string label)
         {
             return Kind == MetricKind.Boolean
-                ? Results.Ok(new Metric(this, sourceProbeName, label, value ? 1 : 0))
-                : Results.Fail<Metric>($"{this} takes no boolean");
+                ? Result.Ok(new Metric(this, sourceProbeName, label, value ? 1 : 0))
+                : Result.Fail<Metric>($"{this} takes no boolean");
         }
 
         public override string ToString() => $"{Name} ({Kind})";

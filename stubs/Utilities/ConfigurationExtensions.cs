@@ -16,15 +16,15 @@ namespace Velvodex.Core.HealthMonitor.Utilities
         {
             var missingKeys = keys.Where(key => !configuration.ContainsKey(key)).ToList();
             return missingKeys.Count == 0
-                ? Results.Ok()
-                : Results.Fail($"missing configuration keys: {string.Join(", ", missingKeys)}");
+                ? Result.Ok()
+                : Result.Fail($"missing configuration keys: {string.Join(", ", missingKeys)}");
         }
 
         public static Result<Uri> GetUriValue(this IReadOnlyDictionary<string, object> configuration, string key)
         {
             return configuration.ContainsKey(key)
                 ? GetValue<Uri>(configuration, key, null, (string text, out Uri uri) => Uri.TryCreate(text, UriKind.Absolute, out uri))
-                : Results.Fail<Uri>($"missing configuration key: {key}");
+                : Result.Fail<Uri>($"missing configuration key: {key}");
         }
 
         public static Result<int> GetIntegerValue(this IReadOnlyDictionary<string, object> configuration, string key, int defaultValue)
@@ -41,17 +41,17 @@ namespace Velvodex.Core.HealthMonitor.Utilities
         {
             if (!configuration.TryGetValue(key, out var value))
             {
-                return Results.Ok(defaultValue);
+                return Result.Ok(defaultValue);
             }
 
             if (value is T typedValue)
             {
-                return Results.Ok(typedValue);
+                return Result.Ok(typedValue);
             }
 
             return parse(Convert.ToString(value, CultureInfo.InvariantCulture), out var parsedValue)
-                ? Results.Ok(parsedValue)
-                : Results.Fail<T>($"configuration key {key}: '{value}' is no {typeof(T).Name}");
+                ? Result.Ok(parsedValue)
+                : Result.Fail<T>($"configuration key {key}: '{value}' is no {typeof(T).Name}");
         }
     }
 }

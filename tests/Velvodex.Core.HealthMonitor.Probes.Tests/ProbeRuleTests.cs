@@ -15,7 +15,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.Tests
     public class ProbeRuleTests
     {
         private static Result<NetworkProbeResponseData> Response(string body) =>
-            Results.Ok(new NetworkProbeResponseData {IsSuccessful = true, ResponseTimeMilliseconds = 7, ResponseBody = body});
+            Result.Ok(new NetworkProbeResponseData {IsSuccessful = true, ResponseTimeMilliseconds = 7, ResponseBody = body});
 
         public static TheoryData<string> FailureCountingProbes => new() {nameof(ResponseTimeEvaluationStrategy), nameof(NetworkProbe)};
 
@@ -28,12 +28,12 @@ namespace Velvodex.Core.HealthMonitor.Probes.Tests
             {
                 var networkProbe = new NetworkProbe();
                 networkProbe.Initialise(Definition(("destination", "http://127.0.0.1:1/"), ("probingIntervalSeconds", "1")));
-                evaluate = success => networkProbe.CheckSuccessAndCreateMetrics(success ? Results.Ok(7d) : Results.Fail<double>("down")).ToList();
+                evaluate = success => networkProbe.CheckSuccessAndCreateMetrics(success ? Result.Ok(7d) : Result.Fail<double>("down")).ToList();
             }
             else
             {
                 var strategy = new ResponseTimeEvaluationStrategy("probe");
-                evaluate = success => strategy.Evaluate(success ? Response("") : Results.Fail<NetworkProbeResponseData>("down")).Value;
+                evaluate = success => strategy.Evaluate(success ? Response("") : Result.Fail<NetworkProbeResponseData>("down")).Value;
             }
 
             string Run(bool success) => string.Join(" ", evaluate(success).Select(metric => $"{metric.Definition.Name}={metric.Value}"));
