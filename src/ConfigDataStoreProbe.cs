@@ -27,11 +27,11 @@ namespace Velvodex.Core.HealthMonitor.Probes
         public Result Initialise(ProbeDefinition definition)
         {
             var responseTimeEvaluationStrategy = new ResponseTimeEvaluationStrategy(definition.Name);
-            var sipResponseEvaluationStrategy = new ConfigDataStoreSystemHealthEvaluationStrategy(definition.Name);
+            var systemHealthEvaluationStrategy = new ConfigDataStoreSystemHealthEvaluationStrategy(definition.Name);
 
             var responseEvaluationStrategies = new List<ResponseEvaluationStrategy>
             {
-                sipResponseEvaluationStrategy,
+                systemHealthEvaluationStrategy,
                 responseTimeEvaluationStrategy
             };
 

@@ -16,7 +16,7 @@ namespace Velvodex.Core.HealthMonitor.Probes
     {
         private readonly ILogger logger = Log.ForContext<NetworkProbe>();
         private static readonly string[] MandatoryParameterNames = new[] { "destination", "probingIntervalSeconds" };
-        private const int DefaultResponseTimeMilliseconds = 500;
+        private const int DefaultResponseTimeoutMilliseconds = 500;
         private const int DefaultProbingIntervalSeconds = 30;
 
         private readonly MetricDefinition numberOfFailedProbesMetricDefinition = new MetricDefinition(MetricKind.Gauge,
@@ -66,11 +66,11 @@ namespace Velvodex.Core.HealthMonitor.Probes
             if (networkProbeClientResult.IsFailed) return networkProbeClientResult.ToResult();
 
             var networkProbeClient = networkProbeClientResult.Value;
-            var intitialisationResult = networkProbeClient.Initialise(probeConfigurationResult.Value);
-            if(intitialisationResult.IsFailed)
+            var initialisationResult = networkProbeClient.Initialise(probeConfigurationResult.Value);
+            if(initialisationResult.IsFailed)
             {
                 networkProbeClient.Dispose();
-                return intitialisationResult;
+                return initialisationResult;
             }
 
             probeTask = new NetworkProbeTask(probeConfigurationResult.Value.ProbingIntervalSeconds,
@@ -213,24 +213,24 @@ namespace Velvodex.Core.HealthMonitor.Probes
                 return Result.Fail<NetworkProbeConfiguration>("missing port in 'destination' url").Log(logger);
             }
 
-            var probingIntervalResult = configuration.GetIntegerValue("probingIntervalSeconds", DefaultProbingIntervalSeconds);
-            if (probingIntervalResult.IsFailed)
+            var intParseResult = configuration.GetIntegerValue("probingIntervalSeconds", DefaultProbingIntervalSeconds);
+            if (intParseResult.IsFailed)
             {
-                return probingIntervalResult.ToResult<NetworkProbeConfiguration>().Log(logger);
+                return intParseResult.ToResult<NetworkProbeConfiguration>().Log(logger);
             }
             else
             {
-                networkProbeConfiguration.ProbingIntervalSeconds = probingIntervalResult.Value;
+                networkProbeConfiguration.ProbingIntervalSeconds = intParseResult.Value;
             }
 
-            probingIntervalResult = configuration.GetIntegerValue("responseTimeoutMilliseconds", DefaultResponseTimeMilliseconds);
-            if (probingIntervalResult.IsFailed)
+            intParseResult = configuration.GetIntegerValue("responseTimeoutMilliseconds", DefaultResponseTimeoutMilliseconds);
+            if (intParseResult.IsFailed)
             {
-                return probingIntervalResult.ToResult<NetworkProbeConfiguration>().Log(logger);
+                return intParseResult.ToResult<NetworkProbeConfiguration>().Log(logger);
             }
             else
             {
-                networkProbeConfiguration.ResponseTimeoutMilliseconds = probingIntervalResult.Value;
+                networkProbeConfiguration.ResponseTimeoutMilliseconds = intParseResult.Value;
             }
 
             var booleanResult = configuration.GetBooleanValue("continuousProbing", true);

@@ -58,17 +58,17 @@ namespace Velvodex.Core.HealthMonitor.Probes
                     }
 
                     var sw = Stopwatch.StartNew();
-                    var networkProbeResultResult = probeClient.Probe();
+                    var probeResult = probeClient.Probe();
                     sw.Stop();
                     var responseTime = sw.Elapsed.TotalMilliseconds;
                     log.Debug("responseTime {ResponseTimeMilliseconds}", responseTime);
 
-                    if (networkProbeResultResult.IsSuccess)
+                    if (probeResult.IsSuccess)
                     {
-                        networkProbeResultResult.Value.ResponseTimeMilliseconds = responseTime;
+                        probeResult.Value.ResponseTimeMilliseconds = responseTime;
                     }
 
-                    onProbeResult?.Invoke(networkProbeResultResult);
+                    onProbeResult?.Invoke(probeResult);
 
                     if (!continuousProbing)
                     {

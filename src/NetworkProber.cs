@@ -24,7 +24,7 @@ namespace Velvodex.Core.HealthMonitor.Probes
         /// <summary>
         /// The default response timeout in milliseconds. May be overriden by the probing definition.
         /// </summary>
-        private const int DefaultResponseTimeMilliseconds = 500;
+        private const int DefaultResponseTimeoutMilliseconds = 500;
 
         /// <summary>
         /// The probing interval in seconds. May be overriden by the probing definition.
@@ -182,7 +182,7 @@ namespace Velvodex.Core.HealthMonitor.Probes
 
             networkProbeConfiguration.ProbingIntervalSeconds = intParseResult.Value;
 
-            intParseResult = configuration.GetIntegerValue("responseTimeoutMilliseconds", DefaultResponseTimeMilliseconds);
+            intParseResult = configuration.GetIntegerValue("responseTimeoutMilliseconds", DefaultResponseTimeoutMilliseconds);
             if (intParseResult.IsFailed)
             {
                 return intParseResult.ToResult<NetworkProbeConfiguration>().Log(logger);
@@ -190,11 +190,11 @@ namespace Velvodex.Core.HealthMonitor.Probes
 
             networkProbeConfiguration.ResponseTimeoutMilliseconds = intParseResult.Value;
 
-            var singleExecutionParameter = configuration.GetBooleanValue("continuousProbing", true);
-            networkProbeConfiguration.Continuous = singleExecutionParameter.Value;
+            var booleanResult = configuration.GetBooleanValue("continuousProbing", true);
+            networkProbeConfiguration.Continuous = booleanResult.Value;
 
-            singleExecutionParameter = configuration.GetBooleanValue("skipTlsCheck", false);
-            networkProbeConfiguration.SkipTlsCheck = singleExecutionParameter.Value;
+            booleanResult = configuration.GetBooleanValue("skipTlsCheck", false);
+            networkProbeConfiguration.SkipTlsCheck = booleanResult.Value;
 
             var sipProbingTransport = configuration.GetEnumValue("sipTransportMode", SipTransportMode.Udp);
             networkProbeConfiguration.SipTransport = sipProbingTransport.Value;

@@ -23,12 +23,12 @@ namespace Velvodex.Core.HealthMonitor.Probes
         /// <inheritdoc />
         public Result Initialise(ProbeDefinition definition)
         {
-            var sipResponseEvaluationStrategies = new List<ResponseEvaluationStrategy>
+            var responseEvaluationStrategies = new List<ResponseEvaluationStrategy>
             {
                 new ResponseTimeEvaluationStrategy(definition.Name)
             };
 
-            metricDefinitions.AddRange(sipResponseEvaluationStrategies.SelectMany(strategy => strategy.MetricDefinitions));
+            metricDefinitions.AddRange(responseEvaluationStrategies.SelectMany(strategy => strategy.MetricDefinitions));
 
             networkProber = new NetworkProber();
             networkProber.NewMetric += (sender, metric) =>
@@ -36,7 +36,7 @@ namespace Velvodex.Core.HealthMonitor.Probes
                 NewMetric?.Invoke(sender, metric);
             };
 
-            return networkProber.Initialise(definition, sipResponseEvaluationStrategies);
+            return networkProber.Initialise(definition, responseEvaluationStrategies);
         }
 
         /// <inheritdoc />

@@ -20,18 +20,18 @@ namespace Velvodex.Core.HealthMonitor.Probes.Tests
     {
         public static string StartHttp(string body)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var url = $"http://127.0.0.1:{((IPEndPoint) probe.LocalEndpoint).Port}/";
-            probe.Stop();
+            var freePortListener = new TcpListener(IPAddress.Loopback, 0);
+            freePortListener.Start();
+            var url = $"http://127.0.0.1:{((IPEndPoint) freePortListener.LocalEndpoint).Port}/";
+            freePortListener.Stop();
 
             var listener = new HttpListener();
             listener.Prefixes.Add(url);
             listener.Start();
             Task.Run(() =>
             {
-                using var context = listener.GetContext().Response;
-                context.OutputStream.Write(Encoding.UTF8.GetBytes(body));
+                using var response = listener.GetContext().Response;
+                response.OutputStream.Write(Encoding.UTF8.GetBytes(body));
             });
             return url;
         }
