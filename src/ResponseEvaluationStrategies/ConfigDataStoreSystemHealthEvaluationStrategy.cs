@@ -45,11 +45,10 @@ namespace Velvodex.Core.HealthMonitor.Probes.ResponseEvaluationStrategies
             }
 
             var cdsSystemHealthResult = ParseResponseAndCreateCdsSystemHealth(probeResult.Value.ResponseBody);
-            var evaluateResult = cdsSystemHealthResult
+            return cdsSystemHealthResult
                 .IsFailed ?
                     cdsSystemHealthResult.ToResult<IEnumerable<Metric>>() :
                     CreateMetricsFromCdsSystemHealth(cdsSystemHealthResult.Value);
-            return evaluateResult;
         }
 
         private void CreateMetricDefinitions()
@@ -137,7 +136,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.ResponseEvaluationStrategies
         
         private static int ConvertToServerTypeMetricValue(string serverType)
         {
-            var serverTypeCode = serverType switch
+            return serverType switch
             {
                 "Enterprise" => 0,
                 "Hosted" => 1,
@@ -145,7 +144,6 @@ namespace Velvodex.Core.HealthMonitor.Probes.ResponseEvaluationStrategies
                 "CloudLicensed" => 3,
                 _ => -1
             };
-            return serverTypeCode;
         }
     }
 }

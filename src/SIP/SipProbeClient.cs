@@ -23,7 +23,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
         private const string SipOptionsRequestMessageTemplate = "OPTIONS sip:{4}:{5};transport={3} SIP/2.0\r\nVia: SIP/2.0/{3} {0}:{1}\r\nMax-Forwards: 70\r\nContact: <sip:test@{0}:{1}>\r\nTo: <sip:test@{4}:{5}>\r\nFrom: <sip:test@{0}:{1};tag={6}>\r\nCall-ID: {2}\r\nCSeq: 1 OPTIONS\r\nUser-Agent: Velvodex.Core.HealthMonitor.SipProbe\r\nContent-Length: 0\r\n\r\n";
         private const string SipMessageDelimiter = "\r\n\r\n";
 
-        private FluentResults.Result<NetworkProbeResponseData> probeResult;
+        private Result<NetworkProbeResponseData> probeResult;
         private IPEndPoint remoteEndpoint;
         private int responseTimeoutMilliseconds;
         private SipTransportMode sipTransportMode;
@@ -31,12 +31,12 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
         private UdpClient udpClient;
         private string currentSipCallId = string.Empty;
 
-        public FluentResults.Result Initialise(NetworkProbeConfiguration configuration)
+        public Result Initialise(NetworkProbeConfiguration configuration)
         {
             sipTransportMode = configuration.SipTransport;
             var destinationPort = configuration.DestinationUrl.Port;
 
-            if (destinationPort <= 0 || destinationPort > 65535)
+            if (destinationPort <= 0 || destinationPort > IPEndPoint.MaxPort)
             {
                 return Result.Fail(new Error("").CausedBy(new ArgumentException("destinationPort out of range")));
             }
@@ -75,23 +75,22 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
             return Result.Ok();
         }
 
-        public FluentResults.Result<NetworkProbeResponseData> Probe()
+        public Result<NetworkProbeResponseData> Probe()
         {
             logger.Debug("Probe() started");
             probeResult = Result.Fail<NetworkProbeResponseData>("Probe failed");
 
             // Send OPTIONS request and await response
-            var result = sipTransportMode switch
+            return sipTransportMode switch
             {
                 SipTransportMode.Udp => ProbeUdp(),
                 SipTransportMode.Tcp => ProbeTcp(),
                 SipTransportMode.Tls => Result.Fail<NetworkProbeResponseData>("Probing in TLS transport mode is not yet supported"),
                 _ => Result.Fail<NetworkProbeResponseData>("Unknown transport mode")
             };
-            return result;
         }
 
-        internal FluentResults.Result<NetworkProbeResponseData> DecodeAndValidateResponse(string responseMessage, string sipCallId)
+        internal Result<NetworkProbeResponseData> DecodeAndValidateResponse(string responseMessage, string sipCallId)
         {
             var responseLines = responseMessage.Split(new[] {"\r\n"}, StringSplitOptions.RemoveEmptyEntries);
             var contains200Ok = Contains200Ok(responseLines);
@@ -115,7 +114,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
             });
         }
 
-        private FluentResults.Result<bool> Contains200Ok(IEnumerable<string> responseLines)
+        private Result<bool> Contains200Ok(IEnumerable<string> responseLines)
         {
             string statusLine;
             try
@@ -135,7 +134,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
             return Result.Ok(valueIs200Ok).WithSuccess(new Success("Successfully decoded message").WithMetadata("Is200OK", valueIs200Ok)).LogVerbose(logger);
         }
 
-        private FluentResults.Result<bool> ContainsSipCallId(IEnumerable<string> responseLines, string sipCallId)
+        private Result<bool> ContainsSipCallId(IEnumerable<string> responseLines, string sipCallId)
         {
             string callIdLine;
             try
@@ -171,7 +170,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
         }
 
         
-        private FluentResults.Result<NetworkProbeResponseData> ProbeUdp()
+        private Result<NetworkProbeResponseData> ProbeUdp()
         {
             try
             {
@@ -197,7 +196,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
             }
         }
         
-        private FluentResults.Result<NetworkProbeResponseData> ProbeTcp()
+        private Result<NetworkProbeResponseData> ProbeTcp()
         {
             try
             {
@@ -237,7 +236,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
             return probeResult;
         }
 
-        private void EvaluateAndSetProbeResult(FluentResults.Result<NetworkProbeResponseData> resultDecodeResponse)
+        private void EvaluateAndSetProbeResult(Result<NetworkProbeResponseData> resultDecodeResponse)
         {
             if (resultDecodeResponse.IsFailed || !resultDecodeResponse.Value.IsSuccessful)
             {
@@ -267,8 +266,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
         {
             var randomData = new byte[4];
             rngCryptoServiceProvider.GetBytes(randomData);
-            var randomInt = BitConverter.ToUInt32(randomData, 0);
-            return randomInt;
+            return BitConverter.ToUInt32(randomData, 0);
         }
 
         private string ReadSipMessageToEnd(NetworkStream stream)
@@ -333,7 +331,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
             }
         }
 
-        private FluentResults.Result MaintainTcpConnection()
+        private Result MaintainTcpConnection()
         {
             if (tcpClient.Connected)
             {
@@ -373,7 +371,7 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
             udpClient.Send(sendBuffer, sendBuffer.Length);
         }
 
-        private FluentResults.Result<NetworkProbeResponseData> ReceiveData(IAsyncResult ar)
+        private Result<NetworkProbeResponseData> ReceiveData(IAsyncResult ar)
         {
             try
             {
