@@ -177,10 +177,10 @@ namespace Velvodex.Core.HealthMonitor.Probes.SIP
                 receiveDone.Reset();
                 CreateClientIfNotPresent();
 
-                var asyncResult = udpClient.BeginReceive(ReceiveCallback, null);
+                udpClient.BeginReceive(ReceiveCallback, null);
                 Send();
 
-                if (!asyncResult.IsCompleted && !receiveDone.WaitOne(responseTimeoutMilliseconds))
+                if (!receiveDone.WaitOne(responseTimeoutMilliseconds))
                 {
                     probeResult = Result.Fail<NetworkProbeResponseData>("probe timeout");
                     CloseAndDisposeClient();
